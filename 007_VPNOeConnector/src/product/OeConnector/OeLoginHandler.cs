@@ -51,7 +51,7 @@ namespace Dalrotia.VPN.OeConnector
                             InputDataValidator = () => !JwtToken.IsAnonymousToken(DiContainer.Resolve<IOAuth>()?.AccessToken)
                         };
 
-                    var license = DiContainer.Resolve<License>();
+                    var license = DiContainer.Resolve<Dalrotia.VPN.Core.License>();
                     if (license != null)
                     {
                         license.LicenseChanged += (s, e) => { userProfile.Refresh(); };

@@ -77,7 +77,7 @@ namespace Dalrotia.VPN.OeConnector
         {
             var msg = new OeMessage { messageObject = JsonConvert.DeserializeObject<JObject>(jsonMessage) };
             if (msg.messageObject["r"] != null) msg.Type = OeMessageType.Response;
-            else if (msg.messageObject["id"] != null) msg.Type = OeMessageType.Event;
+            else if (msg.messageObject["id"] != null) msg.Type = OeMessageType.Notification;
             else msg.Type = OeMessageType.Request;
 
             return msg;
