@@ -1,14 +1,30 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using Dalrotia.VPN.Core;
 using Foundation;
 
-namespace Dalrotia.VPN.Shared.Mac
+namespace Dalrotia.VPN.Shared.OSX
 {
-    public class MacVpnApplicationIds
+    public class MacVpnApplicationIds : IApplicationIds
     {
         string platformUUID;
         string clientId;
+        string trackingId;
+
+        public string DeviceId => ClientId;
+
+        public string TrackingId
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(trackingId))
+                {
+                    trackingId = GenerateUniqueId("dalrotia.tracking");
+                }
+                return trackingId;
+            }
+        }
 
         public string ClientId
         {

@@ -1,11 +1,11 @@
 using System;
 using System.Threading.Tasks;
-using Dalrotia.VPN.Shared.Core;
+using Dalrotia.VPN.Core;
 using Foundation;
 using NetworkExtension;
 using Security;
 
-namespace Dalrotia.VPN.Shared.Mac
+namespace Dalrotia.VPN.Shared.OSX
 {
     public class MacVpnConnector : IVpnConnector
     {
