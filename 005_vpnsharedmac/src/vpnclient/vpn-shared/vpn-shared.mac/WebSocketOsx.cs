@@ -29,9 +29,12 @@ namespace Dalrotia.VPN.Shared.OSX
             return socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
         }
 
+        // The socket counts as disconnected at once, so that the next request connects anew.
         public Task Close()
         {
-            return socket.CloseAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
+            var closing = socket;
+            socket = null;
+            return closing.CloseAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
         }
 
         async Task Receive(ClientWebSocket webSocket)

@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+// Starts the OE backend stand-in on a free port of 127.0.0.1 and keeps what it prints.
+public sealed class Backend : IDisposable
+{
+    public static readonly string Repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    private readonly Process process;
+    private readonly List<string> lines = new List<string>();
+
+    public Backend()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+        listener.Stop();
+        var dll = AppContext.BaseDirectory.Replace("/tests/bin/", "/stubs/OeBackend/bin/") + "OeBackend.dll";
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url} --PollTimeout 3 --ExpiresIn 3") { RedirectStandardOutput = true });
+        process.OutputDataReceived += (s, e) => { lock (lines) lines.Add(e.Data); };
+        process.BeginOutputReadLine();
+        WaitFor("Now listening");
+    }
+
+    public string Url { get; }
+
+    public string WebSocketUrl => Url.Replace("http:", "ws:") + "ws";
+
+    public string WaitFor(string text, int seconds = 10)
+    {
+        for (var waited = 0; waited < seconds * 10; waited++)
+        {
+            lock (lines)
+            {
+                var line = lines.LastOrDefault(l => l != null && l.Contains(text));
+                if (line != null)
+                    return line;
+            }
+            Thread.Sleep(100);
+        }
+        return null;
+    }
+
+    public void Dispose()
+    {
+        process.Kill();
+    }
+}
