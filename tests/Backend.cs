@@ -7,29 +7,20 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-// Starts the OE backend stand-in on a free port of 127.0.0.1 and keeps what it prints.
-public sealed class Backend : IDisposable
+// A program that a test starts, and what it prints.
+public class Started : IDisposable
 {
     public static readonly string Repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    private readonly Process process;
+    protected Process process;
     private readonly List<string> lines = new List<string>();
 
-    public Backend()
+    protected void Start(ProcessStartInfo start)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-        listener.Stop();
-        var dll = AppContext.BaseDirectory.Replace("/tests/bin/", "/stubs/OeBackend/bin/") + "OeBackend.dll";
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url} --PollTimeout 3 --ExpiresIn 3") { RedirectStandardOutput = true });
+        start.RedirectStandardOutput = true;
+        process = Process.Start(start);
         process.OutputDataReceived += (s, e) => { lock (lines) lines.Add(e.Data); };
         process.BeginOutputReadLine();
-        WaitFor("Now listening");
     }
-
-    public string Url { get; }
-
-    public string WebSocketUrl => Url.Replace("http:", "ws:") + "ws";
 
     public string WaitFor(string text, int seconds = 10)
     {
@@ -48,6 +39,26 @@ public sealed class Backend : IDisposable
 
     public void Dispose()
     {
-        process.Kill();
+        if (!process.HasExited)
+            process.Kill();
     }
+}
+
+// Starts the OE backend stand-in on a free port of 127.0.0.1.
+public sealed class Backend : Started
+{
+    public Backend()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+        listener.Stop();
+        var dll = AppContext.BaseDirectory.Replace("/tests/bin/", "/stubs/OeBackend/bin/") + "OeBackend.dll";
+        Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url} --PollTimeout 3 --ExpiresIn 3"));
+        WaitFor("Now listening");
+    }
+
+    public string Url { get; }
+
+    public string WebSocketUrl => Url.Replace("http:", "ws:") + "ws";
 }

@@ -22,3 +22,23 @@ public class PageMessenger : IMessenger
 
     public void FromPage(string text) => MessageReceived?.Invoke(this, new EventArgs<string>(text));
 }
+
+public class ScriptedSocket : ISocket
+{
+    private readonly Queue<string> lines;
+    public readonly List<string> Written = new List<string>();
+
+    public ScriptedSocket(params string[] lines) => this.lines = new Queue<string>(lines);
+
+    public System.Threading.Tasks.Task Connect(string host, int port) => System.Threading.Tasks.Task.CompletedTask;
+
+    public System.Threading.Tasks.Task<string> ReadLine() => System.Threading.Tasks.Task.FromResult(lines.Count > 0 ? lines.Dequeue() : null);
+
+    public System.Threading.Tasks.Task WriteLine(string line)
+    {
+        Written.Add(line);
+        return System.Threading.Tasks.Task.CompletedTask;
+    }
+
+    public void Dispose() { }
+}

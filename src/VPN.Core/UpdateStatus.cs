@@ -18,6 +18,7 @@ namespace Dalrotia.VPN.Core
 
         public void WriteAllText(string path, string text)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
         }
 

@@ -114,7 +114,7 @@ namespace Dalrotia.AppHost.OSX
 
 			settings.Set("product_version", productSettings.ProductVersion);
 
-			applicationIds = new ApplicationIds();
+			applicationIds = new MacVpnApplicationIds();
 			DiContainer.SetInstance<IApplicationIds>(applicationIds);
 
 			DiContainer.SetInstance<UserSettings>(new UserSettings());
@@ -153,7 +153,7 @@ namespace Dalrotia.AppHost.OSX
 			if (osxDevice.IsSandboxed())
 			{
 				Log.Information("OSX App. Using IPSEC protocol.");
-				vpn = new OsxVpnConnector();
+				vpn = new MacVpnConnector();
 			}
 			else
 			{
