@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using AppKit;
 using Dalrotia.VPN.Core;
@@ -29,18 +30,21 @@ public class MacSharedTests
         vpn.StateChanged += (s, e) => states.Add(vpn.Status);
 
         await vpn.Connect(new RegionConnectionSettings { Host = "de.vpn.example" }, "device", "token");
+        SpinWait.SpinUntil(() => states.Count == 2, 2000);
         Assert.Equal(new[] { VpnStatus.Connecting, VpnStatus.Connected }, states);
         Assert.Equal("de.vpn.example", NEVpnManager.SharedManager.ProtocolConfiguration.ServerAddress);
         SecKeyChain.QueryAsData(new SecRecord(SecKind.GenericPassword) { Service = "Dalrotia Phantom VPN" }, true, out var found);
         Assert.Equal(SecStatusCode.Success, found);
 
         await vpn.Connect(new RegionConnectionSettings { Host = "us.vpn.example" }, "device", "token2");
+        SpinWait.SpinUntil(() => states.Count == 4, 2000);
         var profile = (NEVpnProtocolIke2)NEVpnManager.SharedManager.ProtocolConfiguration;
         Assert.Equal("us.vpn.example", profile.ServerAddress);
         Assert.Equal("device:token2@gateway.example", profile.LocalIdentifier);
 
         states.Clear();
         await vpn.Disconnect();
+        SpinWait.SpinUntil(() => states.Count == 2, 2000);
         Assert.Equal(new[] { VpnStatus.Disconnecting, VpnStatus.Disconnected }, states);
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for macOS NetworkExtension: the VPN preferences in memory. StartVpnTunnel fails with an NSError unless
-// an enabled configuration with a server address was saved; a tunnel goes Connecting then Connected, and
+// an enabled configuration with a server address was saved; a tunnel goes Connecting then (a moment later) Connected, and
 // StopVpnTunnel Disconnecting then Disconnected, each posted to the status observers.
 using System;
 using System.Collections.Generic;
@@ -63,15 +63,20 @@ namespace NetworkExtension
                 return false;
             }
             error = null;
-            Post(NEVpnStatus.Connecting);
-            Post(NEVpnStatus.Connected);
+            Post(NEVpnStatus.Connecting, NEVpnStatus.Connected);
             return true;
         }
 
         public void StopVpnTunnel()
         {
-            Post(NEVpnStatus.Disconnecting);
-            Post(NEVpnStatus.Disconnected);
+            Post(NEVpnStatus.Disconnecting, NEVpnStatus.Disconnected);
+        }
+
+        // The tunnel takes a moment to come up or down.
+        private void Post(NEVpnStatus first, NEVpnStatus then)
+        {
+            Post(first);
+            Task.Delay(100).ContinueWith(task => Post(then));
         }
 
         private void Post(NEVpnStatus status)

@@ -326,7 +326,7 @@ namespace Dalrotia.AppHost.OSX
 						iconUpdaterCancellationTokenSource.Token.ThrowIfCancellationRequested();
 						counter++;
 					}
-				}, iconUpdaterCancellationTokenSource.Token);
+				});
 		}
 
 		private void StopIconUpdaterTask()
