@@ -21,7 +21,6 @@ namespace StoreKit
 
     public class SKPaymentTransaction : NSObject
     {
-        public SKPayment Payment { get; internal set; }
         public SKPaymentTransactionState TransactionState { get; internal set; }
         public NSData TransactionReceipt { get; internal set; }
         public NSError Error { get; internal set; }
@@ -47,7 +46,6 @@ namespace StoreKit
         {
             var transaction = new SKPaymentTransaction
             {
-                Payment = payment,
                 TransactionState = SKPaymentTransactionState.Failed,
                 Error = new NSError { Code = 2, LocalizedDescription = "Payment not made: " + payment.ProductIdentifier }
             };
