@@ -17,6 +17,7 @@ public class Started : IDisposable
     protected void Start(ProcessStartInfo start)
     {
         start.RedirectStandardOutput = true;
+        lines.Clear();
         process = Process.Start(start);
         process.OutputDataReceived += (s, e) => { lock (lines) lines.Add(e.Data); };
         process.BeginOutputReadLine();
@@ -24,17 +25,16 @@ public class Started : IDisposable
 
     public string WaitFor(string text, int seconds = 10)
     {
-        for (var waited = 0; waited < seconds * 10; waited++)
+        for (var waited = 0; ; waited++)
         {
             lock (lines)
             {
                 var line = lines.LastOrDefault(l => l != null && l.Contains(text));
-                if (line != null)
+                if (line != null || waited >= seconds * 10)
                     return line;
             }
             Thread.Sleep(100);
         }
-        return null;
     }
 
     public void Dispose()
