@@ -135,6 +135,17 @@ public class AppHostTests : IClassFixture<Backend>
     }
 
     [Fact]
+    public void CloseQuitsTheRunningApp()
+    {
+        using var app = new AppHost(backend).Run();
+        Assert.NotNull(app.WaitFor("window: shown"));
+        using var close = new AppHost(backend).Run("--close");
+        Assert.NotNull(close.WaitFor("app: terminated"));
+        Assert.NotNull(app.WaitFor("app: terminated", 0));
+        Assert.Null(close.WaitFor("window: shown", 0));
+    }
+
+    [Fact]
     public void UpdateStatusAndQtSettingsAreHandledAtStart()
     {
         var app = new AppHost(backend);

@@ -1,6 +1,7 @@
 // Stand-in for macOS AppKit, CoreGraphics and Xamarin.Forms: no window and no renderer. NSApplication.Main runs
 // the app delegate and reads standard input a line at a time: a JSON line is what the page sends, "click" clicks
-// the status item, "activate" / "resign" make the app active / inactive; the end of input terminates.
+// the status item, "activate" / "resign" make the app active / inactive; the end of input, or SIGTERM (a quit request
+// from outside, as macOS's quit event), terminates. Terminate ends the process, as on macOS.
 // Windows shown and closed, the status item's image and delivered notifications are printed, a line each.
 using System;
 using System.Collections.Generic;
@@ -58,6 +59,7 @@ namespace AppKit
     public class NSApplication : NSObject
     {
         private bool terminated;
+        private PosixSignalRegistration quitEvent;
 
         public static NSApplication SharedApplication { get; } = new NSApplication();
 
@@ -77,10 +79,11 @@ namespace AppKit
             var app = SharedApplication;
             var type = Assembly.GetEntryAssembly().GetTypes().First(t => t.GetCustomAttribute<RegisterAttribute>()?.Name == "AppDelegate");
             app.Delegate = (NSApplicationDelegate)Activator.CreateInstance(type);
+            app.quitEvent = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => app.Terminate(app));
             app.Delegate.AwakeFromNib();
 
             string line;
-            while (!app.terminated && (line = Console.ReadLine()) != null)
+            while ((line = Console.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.StartsWith("{"))
@@ -102,6 +105,7 @@ namespace AppKit
             terminated = true;
             Delegate?.WillTerminate(new NSNotification());
             Console.WriteLine("app: terminated");
+            Environment.Exit(0);
         }
 
         public void ActivateIgnoringOtherApps(bool flag)
