@@ -17,7 +17,7 @@ public class Started : IDisposable
     protected void Start(ProcessStartInfo start)
     {
         start.RedirectStandardOutput = true;
-        lines.Clear();
+        lock (lines) lines.Clear();
         process = Process.Start(start);
         process.OutputDataReceived += (s, e) => { lock (lines) lines.Add(e.Data); };
         process.BeginOutputReadLine();

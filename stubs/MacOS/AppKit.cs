@@ -58,7 +58,6 @@ namespace AppKit
 
     public class NSApplication : NSObject
     {
-        private bool terminated;
         private PosixSignalRegistration quitEvent;
 
         public static NSApplication SharedApplication { get; } = new NSApplication();
@@ -100,9 +99,6 @@ namespace AppKit
 
         public void Terminate(NSObject sender)
         {
-            if (terminated)
-                return;
-            terminated = true;
             Delegate?.WillTerminate(new NSNotification());
             Console.WriteLine("app: terminated");
             Environment.Exit(0);
