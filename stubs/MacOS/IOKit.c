@@ -1,4 +1,5 @@
-/* Stand-in for macOS IOKit: the platform expert's IOPlatformUUID is this machine's /etc/machine-id in UUID form. */
+/* Stand-in for macOS IOKit: only the platform expert device (entry 1) has IOPlatformUUID, this machine's /etc/machine-id
+   in UUID form; a match of any other class gives another service. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -7,8 +8,9 @@ void *IOServiceMatching(const char *name) { return strdup(name); }
 
 unsigned IOServiceGetMatchingService(unsigned masterPort, void *matching)
 {
+    unsigned entry = strcmp(matching, "IOPlatformExpertDevice") == 0 ? 1 : 2;
     free(matching);
-    return 1;
+    return entry;
 }
 
 void *IORegistryEntryCreateCFProperty(unsigned entry, const char *key, void *allocator, unsigned options)
@@ -16,7 +18,7 @@ void *IORegistryEntryCreateCFProperty(unsigned entry, const char *key, void *all
     char id[33];
     char *uuid;
     FILE *file = fopen("/etc/machine-id", "r");
-    if (file == NULL || strcmp(key, "IOPlatformUUID") != 0 || fscanf(file, "%32s", id) != 1 || strlen(id) != 32) {
+    if (file == NULL || entry != 1 || strcmp(key, "IOPlatformUUID") != 0 || fscanf(file, "%32s", id) != 1 || strlen(id) != 32) {
         if (file != NULL)
             fclose(file);
         return NULL;

@@ -44,7 +44,7 @@ namespace Dalrotia.VPN.Shared.OSX
             {
                 if (string.IsNullOrEmpty(platformUUID))
                 {
-                    var platformExpert = NativeMethods.IOServiceGetMatchingService(0, NativeMethods.IOServiceMatching("IOService"));
+                    var platformExpert = NativeMethods.IOServiceGetMatchingService(0, NativeMethods.IOServiceMatching("IOPlatformExpertDevice"));
                     if (platformExpert != 0)
                     {
                         var key = (NSString)"IOPlatformUUID";
