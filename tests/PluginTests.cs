@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Net.WebSockets;
 using System.Threading.Tasks;
 using Dalrotia.Messaging;
 using Dalrotia.VPN.Core;
@@ -71,6 +72,9 @@ public class PluginTests : IClassFixture<Backend>
         var profile = (IVpnApiClient<UserProfile>)DiContainer.Get("UserProfile");
         await profile.Refresh();
         Assert.EndsWith("@portal.example", (string)profile.Data.Fields["email"]);
+
+        DiContainer.Resolve<IUserManagement>().Clear();
+        Assert.Equal("", settings.Get("oe_token", "x"));
     }
 
     [Fact]
@@ -105,6 +109,8 @@ public class PluginTests : IClassFixture<Backend>
         oauth.Clear();
         Assert.Equal("", oauth.AccessToken);
         Assert.Equal("", settings.Get("OAuth", "x"));
+        await Task.Delay(3500);
+        Assert.Equal("", oauth.AccessToken);
         oauth.ApplyTokenData("{\"access_token\":\"" + first + "\",\"expires_in\":3600}");
         Assert.Equal(first, oauth.AccessToken);
 
@@ -125,6 +131,10 @@ public class PluginTests : IClassFixture<Backend>
         var oauth = DiContainer.Resolve<IOAuth>();
         await Assert.ThrowsAsync<HttpRequestException>(() => oauth.Refresh("unknown"));
         Assert.Null(oauth.AccessToken);
+
+        var offline = new OeMessenger(backend.WebSocketUrl + "x", new WebSocketOsx());
+        await Assert.ThrowsAsync<WebSocketException>(() => offline.SyncStatus());
+        await Assert.ThrowsAsync<WebSocketException>(() => offline.SyncStatus());
     }
 
     [Fact]
@@ -133,7 +143,7 @@ public class PluginTests : IClassFixture<Backend>
         var shown = new RecordingViewer();
         var login = new OeLoginHandler(settings, new OeMessenger(), shown);
         login.TokenChanged += (s, e) => throw new InvalidOperationException("signed in");
-        await login.StartLogin();
+        await Task.WhenAll(login.StartLogin(), login.StartLogin());
         Assert.Contains("/login/", shown.Url);
         await Task.Delay(5000);
         Assert.Equal("", login.Token);

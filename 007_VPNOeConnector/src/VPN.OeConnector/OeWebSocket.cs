@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using Dalrotia.Messaging;
 using Dalrotia.VPN.Core;
@@ -15,6 +16,7 @@ namespace Dalrotia.VPN.OeConnector
         private string url;
 
         private OeMessage response;
+        private readonly SemaphoreSlim requestLock = new SemaphoreSlim(1);
 
         public OeWebSocket(string url, IWebSocket webSocket)
         {
@@ -24,17 +26,26 @@ namespace Dalrotia.VPN.OeConnector
 
         public async Task<OeMessage> Request(OeMessage request)
         {
-            if (!string.IsNullOrEmpty(requestId))
+            // One request at a time: a later one waits for the one before it.
+            await requestLock.WaitAsync();
+            try
             {
-                throw new Exception("Only one request possible.");
+                if (!string.IsNullOrEmpty(requestId))
+                {
+                    throw new Exception("Only one request possible.");
+                }
+
+                requestId = request.Command;
+
+                await this.Send(request.ToString());
+                var result = await WaitForResponse();
+                return result;
             }
-
-            requestId = request.Command;
-
-            await this.Send(request.ToString());
-            var result = await WaitForResponse();
-            EndWaitForResponse();
-            return result;
+            finally
+            {
+                EndWaitForResponse();
+                requestLock.Release();
+            }
         }
 
         public async Task Send(string message)

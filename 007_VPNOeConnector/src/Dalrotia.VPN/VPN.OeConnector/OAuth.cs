@@ -80,12 +80,15 @@ namespace Dalrotia.VPN.OeConnector {
       if (response["access_token"]?.ToString() != AccessToken) {
         AccessToken = response["access_token"]?.ToString();
         AccessTokenChanged?.Invoke(this, new EventArgs<string>(AccessToken));
-        RefreshOnTtl((int)response["expires_in"], response["refresh_token"]?.ToString()).CatchAll();
+        RefreshOnTtl((int)response["expires_in"], response["refresh_token"]?.ToString(), response["access_token"]?.ToString()).CatchAll();
       }
     }
 
-    private async Task RefreshOnTtl(int ttlSeconds, string refreshToken) {
+    private async Task RefreshOnTtl(int ttlSeconds, string refreshToken, string accessToken) {
       await Task.Delay(ttlSeconds * 1000);
+      // Cleared or replaced meanwhile: the refresh token is no longer the session's.
+      if (AccessToken != accessToken)
+        return;
 
       await apiClient.Refresh($"?grant_type=refresh_token&client_id=avpn0&refresh_token={refreshToken}", null);
       HandleHttpResponse();

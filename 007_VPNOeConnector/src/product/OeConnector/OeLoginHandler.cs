@@ -185,6 +185,7 @@ namespace Dalrotia.VPN.OeConnector
         public void Clear()
         {
             Token = string.Empty;
+            settings.Set("oe_token", Token);
             TokenChanged?.Invoke(this, new EventArgs<string>(Token));
         }
     }

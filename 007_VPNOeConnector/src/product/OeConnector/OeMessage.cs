@@ -30,7 +30,7 @@ namespace Dalrotia.VPN.OeConnector
         /// <summary>
         ///     the id of the message
         /// </summary>
-        public int Id => (int)messageObject["id"];
+        public int Id => (int)(long)(messageObject["i"] ?? messageObject["id"]);
 
 
         public OeMessageType Type { get; set; }
