@@ -70,7 +70,7 @@ namespace Dalrotia.AppHost.OSX
         {
             messageCallback = (WebScriptObject)callback;
 
-            Task.Run(() =>
+            InvokeOnMainThread(() =>
             {
                 foreach (var unsentMessage in unsentMessages)
                 {
