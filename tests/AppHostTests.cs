@@ -18,7 +18,7 @@ public sealed class AppHost : Started
 
     public AppHost Run(string arguments = "", bool sandboxed = false)
     {
-        var dll = AppContext.BaseDirectory.Replace("/tests/bin/", "/001_osx/src/apphost/osx/bin/") + "Dalrotia.AppHost.OSX.dll";
+        var dll = AppContext.BaseDirectory.Replace("/tests/bin/", "/src/Dalrotia.AppHost.OSX/bin/") + "Dalrotia.AppHost.OSX.dll";
         var start = new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}") { RedirectStandardInput = true };
         start.Environment["HOME"] = Home;
         start.Environment["PATH"] = Path.Combine(Repository, "stubs/bin") + ":/usr/bin:/bin";
