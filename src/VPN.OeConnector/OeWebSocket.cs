@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Dalrotia.Messaging;
 using Dalrotia.VPN.Core;
 using Dalrotia.VPN.OeConnector;
-using AppLog = Serilog.Log;
+using Serilog;
 
 namespace Dalrotia.VPN.OeConnector
 {
@@ -38,8 +38,7 @@ namespace Dalrotia.VPN.OeConnector
                 requestId = request.Command;
 
                 await this.Send(request.ToString());
-                var result = await WaitForResponse();
-                return result;
+                return await WaitForResponse();
             }
             finally
             {
@@ -56,13 +55,13 @@ namespace Dalrotia.VPN.OeConnector
                 this.webSocket.OnMessage += OnMessage;
             }
 
-            AppLog.Debug($"Oe-Send: {message?.Length ?? 0} characters");
+            Log.Debug($"Oe-Send: {message?.Length ?? 0} characters");
             await this.webSocket.Send(message);
         }
 
         public void Close()
         {
-            AppLog.Debug("Websocket closed");
+            Log.Debug("Websocket closed");
             this.webSocket.Close().CatchAll();
         }
 
@@ -79,7 +78,7 @@ namespace Dalrotia.VPN.OeConnector
                 await Task.Delay(20);
             }
 
-            AppLog.Warning("Oe-Received: timeout waiting for response");
+            Log.Warning("Oe-Received: timeout waiting for response");
             
             return OeMessage.CreateFailedResponse(requestId);
         }
@@ -92,7 +91,7 @@ namespace Dalrotia.VPN.OeConnector
 
         private void OnMessage(object sender, EventArgs<string> msg)
         {
-            AppLog.Debug($"Oe-Received: {msg.Value?.Length ?? 0} characters");
+            Log.Debug($"Oe-Received: {msg.Value?.Length ?? 0} characters");
             var oeMessage = OeMessage.FromString(msg.Value);
             if (!string.IsNullOrEmpty(requestId) && oeMessage.Type == OeMessageType.Response)
             {
