@@ -5,12 +5,11 @@ using Dalrotia.Messaging;
 using Dalrotia.VPN.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using IOeConnector = Dalrotia.VPN.Core.IVpnApiClient<Newtonsoft.Json.Linq.JObject>;
 
 namespace Dalrotia.VPN.OeConnector {
   [DiContainer.Export(typeof(IOAuth))]
   public class OAuth : IOAuth {
-    private readonly IOeConnector apiClient;
+    private readonly IVpnApiClient<JObject> apiClient;
 
     public OAuth()
         : this(new VpnApiClient<JObject>(
@@ -22,10 +21,9 @@ namespace Dalrotia.VPN.OeConnector {
           null
       )) { }
 
-    public OAuth(IOeConnector apiClient) {
+    public OAuth(IVpnApiClient<JObject> apiClient) {
       this.apiClient = apiClient;
-      var jObj = this.apiClient.Data;
-      AccessToken = jObj?["access_token"]?.ToString();
+      AccessToken = this.apiClient.Data?["access_token"]?.ToString();
       this.apiClient.DataChanged += OnDataChanged;
       AccessTokenChanged += (sender, e) => UserRegisteredChanged?.Invoke(this, new EventArgs<string>(IsUserRegistered()));
     }
@@ -71,8 +69,7 @@ namespace Dalrotia.VPN.OeConnector {
     }
 
     private void HandleHttpResponse() {
-      var response = apiClient.Data;
-      HandleHttpResponse(response);
+      HandleHttpResponse(apiClient.Data);
     }
 
     private void HandleHttpResponse(JObject response) {
