@@ -22,7 +22,7 @@ namespace Dalrotia.VPN.OeConnector
 
 
         private uint waitForLoginStart;
-        private JObject loginOtlu;
+        private JObject loginAdlu;
 
         public OeLoginHandler() : this(new OeMessenger()) { }
 
@@ -33,11 +33,11 @@ namespace Dalrotia.VPN.OeConnector
         }
 
 
-        public OeLoginHandler(ISettings settings, IOeMessenger oeMessenger, IWebViewer process)
+        public OeLoginHandler(ISettings settings, IOeMessenger oeMessenger, IWebViewer webViewer)
         {
             this.settings = settings;
             this.oeMessenger = oeMessenger;
-            webViewer = process;
+            this.webViewer = webViewer;
             Token = this.settings.Get("oe_token", "");
 
             DiContainer.SetGetter("UserProfile", () =>
@@ -128,8 +128,8 @@ namespace Dalrotia.VPN.OeConnector
             }
             else
             {
-                var token = await oeMessenger.LoginWithToken(Token);
-                if (token.IsOkResponse())
+                var login = await oeMessenger.LoginWithToken(Token);
+                if (login.IsOkResponse())
                 {
                     var otlu = await oeMessenger.RequestGenerateOtlu("tour-2");
 
@@ -146,13 +146,13 @@ namespace Dalrotia.VPN.OeConnector
         }
 
 
-        private async Task StartWaitForLogin(JObject odlu)
+        private async Task StartWaitForLogin(JObject adlu)
         {
             await Task.Run(async () =>
             {
                 var previousStart = waitForLoginStart;
                 waitForLoginStart = (uint)Environment.TickCount;
-                loginOtlu = odlu;
+                loginAdlu = adlu;
 
                 /// Quick and dirty, sparing the use of an extra thread and cancellation token to abort polling.
                 if (previousStart > 0)
@@ -160,9 +160,9 @@ namespace Dalrotia.VPN.OeConnector
                     return;
                 }
 
-                while ((uint)Environment.TickCount - waitForLoginStart < (uint)loginOtlu["pollTimeout"] * 1000)
+                while ((uint)Environment.TickCount - waitForLoginStart < (uint)loginAdlu["pollTimeout"] * 1000)
                 {
-                    var response = await oeMessenger.PollForToken(loginOtlu["token"].ToString());
+                    var response = await oeMessenger.PollForToken(loginAdlu["token"].ToString());
                     if (response.IsOkResponse())
                     {
                         Token = response.Payload["t"].ToString();
@@ -174,7 +174,7 @@ namespace Dalrotia.VPN.OeConnector
                         return;
                     }
 
-                    await Task.Delay((int)loginOtlu["pollInterval"] * 1000);
+                    await Task.Delay((int)loginAdlu["pollInterval"] * 1000);
                 }
 
                 waitForLoginStart = 0;
