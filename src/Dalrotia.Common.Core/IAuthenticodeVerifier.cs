@@ -13,7 +13,7 @@ namespace Dalrotia.Common.Core
 
     public class AuthenticodeVerifier : IAuthenticodeVerifier
     {
-        private CertificateTools.AuthenticodeVerifier authenticodeIdentifier;
+        private CertificateTools.AuthenticodeVerifier authenticodeVerifier;
 
         public AuthenticodeVerifier() : this(System.Reflection.Assembly.GetExecutingAssembly().Location)
         {
@@ -21,22 +21,22 @@ namespace Dalrotia.Common.Core
 
         public AuthenticodeVerifier(string executingAssemblyLocation)
         {
-            this.authenticodeIdentifier = new CertificateTools.AuthenticodeVerifier(executingAssemblyLocation, false);
+            this.authenticodeVerifier = new CertificateTools.AuthenticodeVerifier(executingAssemblyLocation, false);
         }
 
         public bool VerifyDalrotiaSignature(string file)
         {
-            return this.authenticodeIdentifier.VerifyDalrotiaSignature(file).IsSuccessful;
+            return this.authenticodeVerifier.VerifyDalrotiaSignature(file).IsSuccessful;
         }
 
         public bool VerifyDalrotiaSignature(Process process)
         {
-            return this.authenticodeIdentifier.VerifyDalrotiaSignature(process).IsSuccessful;
+            return this.authenticodeVerifier.VerifyDalrotiaSignature(process).IsSuccessful;
         }
 
         public bool VerifySignature(string file, List<string> validPublicKeys)
         {
-            return this.authenticodeIdentifier.VerifySignature(file, validPublicKeys).IsSuccessful;
+            return this.authenticodeVerifier.VerifySignature(file, validPublicKeys).IsSuccessful;
         }
     }
 }

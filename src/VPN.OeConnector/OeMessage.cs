@@ -43,8 +43,7 @@ namespace Dalrotia.VPN.OeConnector
             var msg = new OeMessage { messageObject = new JObject { ["c"] = command } };
             msg.Type = OeMessageType.Request;
             msg.messageObject["p"] = payload;
-            var id = (uint)System.Environment.TickCount;
-            msg.messageObject["i"] = id;
+            msg.messageObject["i"] = (uint)System.Environment.TickCount;
 
             return msg;
         }
