@@ -107,6 +107,7 @@ namespace Dalrotia.VPN.Core
                 if (this.process != null && !this.process.HasExited)
                 {
                     this.process.Kill();
+                    await this.process.WaitForExitAsync();
                 }
                 this.SetStatus(VpnStatus.Disconnected);
             }
